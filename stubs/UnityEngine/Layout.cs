@@ -1,7 +1,7 @@
 // Reads the plain layout files that stand in for Unity's scenes and prefabs. One object a line:
 //   path [#Tag] [@x,y,z position] [^x,y,z rotation] [*x,y,z scale] [off] [Component(field=value;...)]...
 // A path's parent is listed on an earlier line; "quotes" hold spaces; lines starting with // are
-// comments. Written for this project; it is not Unity's format.
+// comments; "< part.txt Parent/Path" builds a shared part under that parent. Written for this project; it is not Unity's format.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,10 +22,24 @@ namespace UnityEngine
 		static readonly Dictionary<string, GameObject> hPrefabs = new Dictionary<string, GameObject>();
 		static Dictionary<string, Type> hTypes;
 
-		static Node Read(string file)
+		static Node Read(string file) { return new Node { hLines = ReadLines(file, string.Empty) }; }
+
+		// A line "< part.txt Parent/Path" builds that part file's objects under Parent/Path.
+		static List<List<string>> ReadLines(string file, string prefix)
 		{
-			return new Node { hLines = File.ReadAllLines(Path.Combine(Engine.LayoutFolder, file))
-				.Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("//")).Select(Tokens).ToList() };
+			List<List<string>> lines = new List<List<string>>();
+			foreach(string line in File.ReadAllLines(Path.Combine(Engine.LayoutFolder, file)).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("//")))
+			{
+				List<string> tokens = Tokens(line);
+				if(tokens[0] == "<")
+					lines.AddRange(ReadLines(tokens[1], prefix + tokens[2] + "/"));
+				else
+				{
+					tokens[0] = prefix + tokens[0];
+					lines.Add(tokens);
+				}
+			}
+			return lines;
 		}
 
 		static List<string> Tokens(string line)
