@@ -45,6 +45,8 @@ namespace UnityEngine
 		// Starts afresh: no objects, time 0, preferences read again from the given file.
 		public static void Reset(string prefsFile)
 		{
+			foreach(Transform root in hRoots)
+				MarkDestroyed(root.gameObject);
 			hRoots.Clear();
 			hDestroyQueue.Clear();
 			sPendingLevel = null;
