@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -87,4 +88,39 @@ public abstract class GameTest : IDisposable
 	protected static string[] TextsOf(string prefix) { return Engine.ScreenTexts().Where(t => t.Contains(prefix)).ToArray(); }
 
 	protected static void NoErrors() { Assert.Empty(Engine.Errors); }
+}
+
+// Another player on the server stand-in, speaking its line protocol directly.
+public sealed class Peer : IDisposable
+{
+	readonly System.Net.Sockets.TcpClient client;
+	readonly StreamWriter writer;
+	readonly StreamReader reader;
+
+	public Peer(int port)
+	{
+		client = new System.Net.Sockets.TcpClient("127.0.0.1", port) { ReceiveTimeout = 3000 };
+		writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+		reader = new StreamReader(client.GetStream());
+	}
+
+	public void Send(string line) { writer.WriteLine(line); }
+
+	// The lines up to the first that starts with the prefix, that one last.
+	public List<string> Until(string prefix)
+	{
+		List<string> lines = new List<string>();
+		string line;
+		while((line = reader.ReadLine()) != null)
+		{
+			lines.Add(line);
+			if(line.StartsWith(prefix))
+				break;
+		}
+		return lines;
+	}
+
+	public string Next(string prefix) { return Until(prefix).Last(); }
+
+	public void Dispose() { client.Close(); }
 }

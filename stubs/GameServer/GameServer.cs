@@ -164,6 +164,7 @@ public class GameServer
 				int team = int.Parse(p[1]), order = int.Parse(p[3]);
 				player.Rank = int.Parse(p[4]);
 				player.Score = int.Parse(p[5]);
+				Log(player.Name + " of team " + team + " voted " + order + " in turn " + p[2]);
 				// order 7 is "no vote"; a vote for an ended turn is not counted
 				if(int.Parse(p[2]) == turn && order >= 0 && order < 7 && (team == 1 || team == 2))
 				{
@@ -240,6 +241,7 @@ public class GameServer
 					shots++;
 				reload[team] = orders[team] == 6 ? 0 : Math.Min(reload[team] + 1, 4);
 			}
+			Log("turn " + turn + " played: orders " + orders[1] + " and " + orders[2]);
 			foreach(Player player in Joined())
 				Send(player, "orders|" + orders[1] + "|" + orders[2]);
 			turn++;
