@@ -1,4 +1,5 @@
 using UnityEngine;
+using System.Collections;
 
 /// <summary>
 /// A tank on the map's grid, one unit a cell. Orders move it one cell or fire along its facing;
@@ -88,22 +89,24 @@ public class TankController : MonoBehaviour
 
 	void OnFireOrder()
 	{
-		Fire(false);
+		StartCoroutine(Fire(false));
 	}
 
 	void OnFireRocketOrder()
 	{
-		Fire(true);
+		StartCoroutine(Fire(true));
 	}
 
 	/// <summary>
 	/// The shot flies cell by cell along the facing until the first standing brick, stone, the
-	/// other tank or the map's edge.
+	/// other tank or the map's edge; it lands after its flight time.
 	/// </summary>
-	void Fire(bool bRocket)
+	IEnumerator Fire(bool bRocket)
 	{
 		fFireTime = Time.time;
 		Camera.main.SendMessage(bRocket ? "OnHardShake" : "OnSoftShake");
+
+		yield return new WaitForSeconds(0.2f);
 
 		int iDirection = System.Array.IndexOf(iYaws, iYaw);
 		for(int x = iX + iStepX[iDirection], z = iZ + iStepZ[iDirection]; IsInside(x, z); x += iStepX[iDirection], z += iStepZ[iDirection])
@@ -113,17 +116,17 @@ public class TankController : MonoBehaviour
 			{
 				hBrick.OnHit();
 				GameplayManager.instance.OnAddScore(3 - iTank, 5, hBrick.transform.position);
-				return;
+				yield break;
 			}
 
 			if(FindAt("Stones", x, z) != null)
-				return;
+				yield break;
 
 			TankController hTank = OtherTankAt(x, z);
 			if(hTank != null)
 			{
 				hTank.OnHit(bRocket);
-				return;
+				yield break;
 			}
 		}
 	}
