@@ -381,14 +381,16 @@ public class MenuInterface : MonoBehaviour
 
 		Vector3 new_position = RankGroup.transform.position;
 
-		// For iMenu 0 and 3 the selector returns to the rank button, since only the Achievements
-		// and Stats buttons have their own return position.
+		// The selector returns to the button of the open page: Rank, Achievements, Stats or About.
 		if(iMenu == 1)
 		{
 			new_position = AchievementsGroup.transform.position;
 		}else if(iMenu == 2)
 		{
 			new_position = StatsGroup.transform.position;
+		}else if(iMenu == 3)
+		{
+			new_position = AboutGroup.transform.position;
 		}
 
 		iTween.MoveTo(MenuSelectorGroup.gameObject, iTween.Hash(

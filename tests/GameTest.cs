@@ -87,6 +87,11 @@ public abstract class GameTest : IDisposable
 
 	protected static string[] TextsOf(string prefix) { return Engine.ScreenTexts().Where(t => t.Contains(prefix)).ToArray(); }
 
+	protected static void Near(Vector3 expected, Vector3 actual)
+	{
+		Assert.True(Vector3.Distance(expected, actual) < 1e-3f, "expected " + expected + ", got " + actual);
+	}
+
 	protected static void NoErrors() { Assert.Empty(Engine.Errors); }
 }
 
