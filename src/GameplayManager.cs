@@ -2595,13 +2595,13 @@ print("Runda zakończona!");
 		
 		// calculate the name
 		string sRankName = "";
-		if(iSymbol == 9)			sRankName = "Marshall";
-		else if(iSymbol == 8)		sRankName = "Marshall";
-		else if(iSymbol == 7)		sRankName = "General";
-		else if(iSymbol == 6)		sRankName = "Brigadier";
-		else if(iSymbol == 5)		sRankName = "Colonel";
-		else if(iSymbol == 4)		sRankName = "Major";
-		else if(iSymbol == 3)		sRankName = "Captain";
+		if(iSymbol == 9)			sRankName = "Marshal";
+		else if(iSymbol == 8)		sRankName = "General";
+		else if(iSymbol == 7)		sRankName = "Brigadier";
+		else if(iSymbol == 6)		sRankName = "Colonel";
+		else if(iSymbol == 5)		sRankName = "Major";
+		else if(iSymbol == 4)		sRankName = "Captain";
+		else if(iSymbol == 3)		sRankName = "Lieut";
 		else if(iSymbol == 2)		sRankName = "Sergeant";
 		else if(iSymbol == 1)		sRankName = "Corporal";
 		else						sRankName = "Private";
@@ -2708,7 +2708,7 @@ print("Runda zakończona!");
 		            "time", 0.25f));
 
 		hControlsGroup = RankGroup;
-		iNewPosition = GameObject.Find("CloseMenu2Target").transform.localPosition;
+		iNewPosition = GameObject.Find("CloseMenu1Target").transform.localPosition;
 		iTween.MoveTo(hControlsGroup,
 		              iTween.Hash("delay", 0.200f,
 		            "position", iNewPosition,

@@ -144,3 +144,23 @@ public class RoundTests : GameTest
 		Assert.Equal(1, PlayerPrefs.GetInt("achievement_tanks"));
 	}
 }
+
+public class FinishScreenTests : GameTest
+{
+	[Fact]
+	public void TheFinishScreenNamesTheRankAsTheProfileAndSlidesTheRankButtonHome()
+	{
+		StartGame(false);
+		PlayerPrefs.SetInt("team", 1);
+		PlayerPrefs.SetInt("player_experience", 27000);
+		Application.LoadLevel("Gameplay");
+		Run(0.1f);
+		string profile = Text("PanelPlayerGroup/PlayerStatus/NameStatusText");
+		GameplayManager.instance.OnFinishGame(2);
+		Run(1f);
+
+		Assert.Equal("Lieut Guest", profile);
+		Assert.Equal(profile, Text("FinishSummaryBarContent/PlayerStatus/NameStatusText"));
+		Near(GameObject.Find("CloseMenu1Target").transform.localPosition, GameObject.Find("RankGroup").transform.localPosition);
+	}
+}
