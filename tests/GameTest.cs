@@ -72,6 +72,9 @@ public abstract class GameTest : IDisposable
 		}
 	}
 
+	// Gives the server's threads time to handle what was just sent.
+	protected static void Settle() { Thread.Sleep(300); }
+
 	protected static void Run(float seconds) { Engine.Run(seconds, Frame); }
 
 	protected static string Text(string name) { return GameObject.Find(name).GetComponentInChildren<Text>().text; }

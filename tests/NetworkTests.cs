@@ -60,7 +60,7 @@ public class NetworkTests : GameTest
 
 		Engine.Tap("Gameplay", "OnLeftButtonPressed", null);
 		Run(0.1f);
-		System.Threading.Thread.Sleep(100);
+		Settle();
 		Assert.Equal(new Color(1, 1, 1, 1), GameObject.Find("LeftText").GetComponent<Text>().color);
 		Assert.Equal(new Color(0.556f, 0.607f, 0.776f, 1), GameObject.Find("UpText").GetComponent<Text>().color);
 
@@ -68,11 +68,11 @@ public class NetworkTests : GameTest
 		RunUntil(() => Tank(1).OnGetTransform()[0] == 8);
 		Assert.Equal(new[] { 8, 7, 270 }, Tank(1).OnGetTransform());
 		Assert.Equal(Color.white, Image("LeftImage").color);
-		Assert.Single(TextsOf("PopText(Clone): Turn 2"));
+		RunUntil(() => TextsOf("PopText(Clone): Turn 2").Length == 1);
 
 		Server.Turn();
 		RunUntil(() => TextsOf("PopText(Clone): Turn 3").Length == 1);
-		System.Threading.Thread.Sleep(100);
+		Settle();
 		lock(log)
 			Assert.Contains("Guest of team 1 voted 7 in turn 2", log);
 		Assert.Equal("1 player", Text("Tank1BarText"));
@@ -139,7 +139,7 @@ public class NetworkTests : GameTest
 		Engine.Step(Frame);
 		Engine.Type("Ace_7!xyzw");
 		Engine.Step(Frame);
-		System.Threading.Thread.Sleep(100);
+		Settle();
 
 		using Peer peer = new Peer(Server.Port);
 		peer.Send("rankings");

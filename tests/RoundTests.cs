@@ -15,7 +15,7 @@ public class RoundTests : GameTest
 		Play(1);
 		Engine.Tap("Gameplay", "OnGetExp1ButtonPressed", null);
 		Run(0.4f);
-		System.Threading.Thread.Sleep(100);
+		Settle();
 		lock(log)
 			Assert.Equal(2, log.Count(l => l == "Guest joined team 1"));
 		Assert.Equal(0, PlayerPrefs.GetInt("player_experience"));

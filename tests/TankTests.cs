@@ -30,7 +30,7 @@ public class TankTests : GameTest
 		Place(1, 4, 0, 0);
 
 		Engine.Tap("Gameplay", "OnFireNormalButtonPressed", null);
-		System.Threading.Thread.Sleep(100);
+		Settle();
 		Server.Turn();
 		RunUntil(() => GameplayManager.instance.iBricksStatus[6] == 0);
 		Assert.Equal(35 / 60f, Image("DemocracyFill").fillAmount, 3);
@@ -38,7 +38,7 @@ public class TankTests : GameTest
 
 		Place(1, 0, 2, 180);
 		Engine.Tap("Gameplay", "OnFireHeavyButtonPressed", null);
-		System.Threading.Thread.Sleep(100);
+		Settle();
 		Server.Turn();
 		RunUntil(() => Image("DemocracyFill").fillAmount > 0.7f);
 		Run(0.1f);
