@@ -88,7 +88,7 @@ public class RoundTests : GameTest
 		RunUntil(() => GameObject.Find("FinishGroup") == null && GameplayManager.instance != null && Tank(1) != null);
 		Server.Turn();
 		RunUntil(() => TextsOf("Turn 1").Length == 1);
-		Assert.Contains("CURRENT MAP: N0.02", Text("StatsInfoRightContentText"));
+		RunUntil(() => Text("StatsInfoRightContentText").Contains("CURRENT MAP: N0.02"));
 		NoErrors();
 	}
 
