@@ -30,9 +30,11 @@ static class Program
 		double next = 0, waitUntil = 0;
 		while(!Engine.HasQuit)
 		{
+			int loads = Engine.LoadCount;
 			Engine.Step(Step);
 			next += Step;
-			while(clock.Elapsed.TotalSeconds >= waitUntil && commands.TryTake(out string command))
+			// One command a frame, as taps come from a person, and none before a new scene started.
+			if(loads == Engine.LoadCount && clock.Elapsed.TotalSeconds >= waitUntil && commands.TryTake(out string command))
 			{
 				if(Run(command.Trim(), ref waitUntil, clock.Elapsed.TotalSeconds))
 					return 0;

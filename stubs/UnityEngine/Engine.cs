@@ -30,6 +30,9 @@ namespace UnityEngine
 
 		public static bool HasQuit { get { return bQuit; } }
 
+		// Scenes loaded so far: a scene loaded at the end of a frame starts in the next one.
+		public static int LoadCount { get; private set; }
+
 		public static void Report(string line)
 		{
 			Reports.Add(line);
@@ -77,6 +80,7 @@ namespace UnityEngine
 				hRoots.Remove(root);
 			}
 			Application.loadedLevel = Array.IndexOf(Scenes, name);
+			LoadCount++;
 			Report("scene loaded: " + name);
 			Layout.BuildScene(name);
 		}
