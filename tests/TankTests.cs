@@ -118,4 +118,20 @@ public class TankTests : GameTest
 		Assert.False(GameObject.Find("Brick 7").GetComponent<MeshRenderer>().enabled);
 		NoErrors();
 	}
+
+	[Fact]
+	public void TheRoundEndsWhenTheScoreReaches60Or0()
+	{
+		Offline();
+		Place(1, 4, 0, 0);
+		GameplayManager.instance.OnSetLevel(4, 0, 0, 0, 9, 7, 180, 0, new[] { 1, 1, 1, 1, 1, 1, 1, 1 }, 55, 0);
+		Orders(5, 4);
+		Assert.Equal(1, Field<int>(GameplayManager.instance, "iRoundState"));
+
+		Place(2, 5, 7, 180);
+		GameplayManager.instance.OnSetLevel(4, 0, 0, 0, 5, 7, 180, 0, new[] { 1, 1, 1, 1, 1, 1, 0, 1 }, 5, 0);
+		Orders(4, 5);
+		Assert.Equal(2, Field<int>(GameplayManager.instance, "iRoundState"));
+		Assert.Equal(0f, Image("DemocracyFill").fillAmount);
+	}
 }

@@ -1,7 +1,8 @@
 // Reads the plain layout files that stand in for Unity's scenes and prefabs. One object a line:
 //   path [#Tag] [@x,y,z position] [^x,y,z rotation] [*x,y,z scale] [off] [Component(field=value;...)]...
 // A path's parent is listed on an earlier line; "quotes" hold spaces; lines starting with // are
-// comments; "< part.txt Parent/Path" builds a shared part under that parent. Written for this project; it is not Unity's format.
+// comments; "< part.txt Parent/Path" builds a shared part under that parent. Written for this
+// project; it is not Unity's format.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
