@@ -4,18 +4,10 @@ using Xunit;
 
 public class ChatTests : GameTest
 {
-	void Offline()
-	{
-		StartGame(false);
-		PlayerPrefs.SetInt("team", 1);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
-	}
-
 	[Fact]
 	public void TheTickerWelcomesThenCyclesTheStats()
 	{
-		Offline();
+		OpenGameplay();
 		Assert.Contains("welcome to democracy vs freedom!", TextsOf("ChatMessage").First());
 		GameplayManager.instance.SetStats(3, 2, 4, 7);
 		Run(12f);
@@ -30,7 +22,7 @@ public class ChatTests : GameTest
 	[Fact]
 	public void MalformedMessagesAreDroppedAndAFullTickerTakesNoMore()
 	{
-		Offline();
+		OpenGameplay();
 		foreach(string message in new[] { "nonsense", "x:Bob:hi", "2:Ann:hi:there" })
 			GameplayManager.instance.OnReceiveChat(message);
 		Run(0.2f);

@@ -6,11 +6,7 @@ public class FeedbackTests : GameTest
 	[Fact]
 	public void AVoteThatCrossesARankLevelsUpWhenItsExpReachesTheRankBar()
 	{
-		StartGame(false);
-		PlayerPrefs.SetInt("team", 1);
-		PlayerPrefs.SetInt("player_experience", 479);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
+		OpenGameplay(479);
 		Assert.Equal("1", Text("RankText"));
 
 		Engine.Tap("Gameplay", "OnWaitButtonPressed", null);

@@ -49,6 +49,31 @@ public abstract class GameTest : IDisposable
 		Assert.Equal(1, Application.loadedLevel);
 	}
 
+	// The Gameplay scene as the program loads it, with no server: its orders come from the test.
+	protected void OpenGameplay(int experience = 0, int team = 1)
+	{
+		StartGame(false);
+		PlayerPrefs.SetInt("team", team);
+		PlayerPrefs.SetInt("player_experience", experience);
+		Application.LoadLevel("Gameplay");
+		Run(0.1f);
+	}
+
+	// Lets the store stand-in answer paid for this call only.
+	protected static void Paid(System.Action purchase)
+	{
+		Soomla.Store.Store.instance.bPaid = true;
+		try
+		{
+			purchase();
+			Run(0.4f);
+		}
+		finally
+		{
+			Soomla.Store.Store.instance.bPaid = false;
+		}
+	}
+
 	// Picks a team in the menu, waits for the Gameplay scene and its first turn.
 	protected void Play(int team)
 	{

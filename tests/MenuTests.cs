@@ -80,9 +80,7 @@ public class MenuTests : GameTest
 	public void Job16_TheCameraFramesTheScreenFlickersItsBloomAndShakes()
 	{
 		Engine.SetScreen(1024, 768, 0);
-		StartGame(false);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
+		OpenGameplay();
 		Transform camera = GameObject.Find("MainCamera").transform;
 		BloomOptimized bloom = camera.GetComponent<BloomOptimized>();
 		Vector3 rest = GameObject.Find("cameraHelper").transform.position;
@@ -105,9 +103,7 @@ public class MenuTests : GameTest
 	[Fact]
 	public void BloomFadesOutWhenFramesAreSlow()
 	{
-		StartGame(false);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
+		OpenGameplay();
 		BloomOptimized bloom = GameObject.Find("MainCamera").GetComponent<BloomOptimized>();
 		GameObject.Find("MainCamera").SendMessage("OnTurnBloomON");
 		Engine.Run(2f, 0.1f);
@@ -157,9 +153,7 @@ public class GameMenuTests : GameTest
 	[Fact]
 	public void AShortNameIsNotStoredAndSaysSo()
 	{
-		StartGame(false);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
+		OpenGameplay();
 		Engine.Tap("Gameplay", "OnSetPlayerNameButtonPressed", null);
 		Engine.Step(Frame);
 		Engine.Type("a!b");

@@ -21,16 +21,7 @@ public class RoundTests : GameTest
 		Assert.Equal(0, PlayerPrefs.GetInt("player_experience"));
 		Assert.Contains("store: 10k_pack not paid", Engine.Reports);
 
-		Soomla.Store.Store.instance.bPaid = true;
-		try
-		{
-			Engine.Tap("Gameplay", "OnGetExp1ButtonPressed", null);
-			Run(0.4f);
-		}
-		finally
-		{
-			Soomla.Store.Store.instance.bPaid = false;
-		}
+		Paid(() => Engine.Tap("Gameplay", "OnGetExp1ButtonPressed", null));
 		Assert.Equal(10120, PlayerPrefs.GetInt("player_experience"));
 		Assert.Equal("Congratulations! You've gained 10000 <color=#96f363>EXP</color>!", Text("AlertText"));
 		Assert.Equal("9", Text("RankText"));
@@ -45,16 +36,7 @@ public class RoundTests : GameTest
 	public void APaidPackInTheMenuAddsExpToTheProfile()
 	{
 		StartGame(false);
-		Soomla.Store.Store.instance.bPaid = true;
-		try
-		{
-			Engine.Tap("Menu", "OnGetExp2ButtonPressed", null);
-			Run(0.4f);
-		}
-		finally
-		{
-			Soomla.Store.Store.instance.bPaid = false;
-		}
+		Paid(() => Engine.Tap("Menu", "OnGetExp2ButtonPressed", null));
 		Assert.Equal(35120, PlayerPrefs.GetInt("player_experience"));
 		Assert.Equal("LV.17", Text("StatusBar/LevelStatusText"));
 		Assert.Equal(17, PlayerPrefs.GetInt("achievement_level"));
@@ -94,11 +76,8 @@ public class RoundTests : GameTest
 
 	void Finish(int team, int place, int players, bool adsRemoved)
 	{
-		StartGame(false);
-		PlayerPrefs.SetInt("team", team);
+		OpenGameplay(0, team);
 		PlayerPrefs.SetInt("AdsRemoved", adsRemoved ? 1 : 0);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
 		GameplayManager.instance.OnSetTurn(1, players, players, 4, 4);
 		string[,] list = { { "A", "1" }, { "B", "1" }, { "C", "1" }, { "D", "1" } };
 		GameplayManager.instance.SetRankings(1, place, list, list);
@@ -129,10 +108,7 @@ public class RoundTests : GameTest
 	[Fact]
 	public void DestroyingAnEnemyTankIsNoPacifistRound()
 	{
-		StartGame(false);
-		PlayerPrefs.SetInt("team", 1);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
+		OpenGameplay();
 		GameplayManager.instance.OnSetTurn(1, 1, 1, 4, 4);
 		Tank(1).OnSetTransform(0, 2, 180, false);
 		Engine.Tap("Gameplay", "OnFireHeavyButtonPressed", null);
@@ -150,11 +126,7 @@ public class FinishScreenTests : GameTest
 	[Fact]
 	public void TheFinishScreenNamesTheRankAsTheProfileAndSlidesTheRankButtonHome()
 	{
-		StartGame(false);
-		PlayerPrefs.SetInt("team", 1);
-		PlayerPrefs.SetInt("player_experience", 27000);
-		Application.LoadLevel("Gameplay");
-		Run(0.1f);
+		OpenGameplay(27000);
 		string profile = Text("PanelPlayerGroup/PlayerStatus/NameStatusText");
 		GameplayManager.instance.OnFinishGame(2);
 		Run(1f);

@@ -22,8 +22,7 @@ public class StartTests : GameTest
 	[Fact]
 	public void GameplaySceneStartsWithoutAnError()
 	{
-		StartGame(false);
-		Application.LoadLevel("Gameplay");
+		OpenGameplay();
 		Run(1);
 
 		Assert.NotNull(GameplayManager.instance);

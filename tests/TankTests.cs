@@ -13,15 +13,6 @@ public class TankTests : GameTest
 		Run(0.6f);
 	}
 
-	// The Gameplay scene alone, as the program starts it, with no server.
-	void Offline()
-	{
-		StartGame(false);
-		PlayerPrefs.SetInt("team", 1);
-		Application.LoadLevel("Gameplay");
-		Run(0.2f);
-	}
-
 	[Fact]
 	public void Job5_VotedShotsDestroyBricksAndTanksAndMoveTheScore()
 	{
@@ -51,7 +42,7 @@ public class TankTests : GameTest
 	[Fact]
 	public void EveryBlockerStopsAMove()
 	{
-		Offline();
+		OpenGameplay();
 		Place(2, 5, 5, 0);
 		(int x, int z, int order)[] blocked = { (2, 2, 2), (1, 5, 1), (5, 4, 2), (9, 0, 1) };
 		foreach((int x, int z, int order) in blocked)
@@ -69,7 +60,7 @@ public class TankTests : GameTest
 	[Fact]
 	public void AStoneStopsAShotAndAHiddenBrickLetsItPass()
 	{
-		Offline();
+		OpenGameplay();
 		Place(1, 2, 4, 0);
 		Place(2, 2, 7, 180);
 		Orders(5, 4);
@@ -86,7 +77,7 @@ public class TankTests : GameTest
 	[Fact]
 	public void GrassHidesOnlyASilentEnemyAndScoresMore()
 	{
-		Offline();
+		OpenGameplay();
 		GameplayManager.instance.OnSetTurn(1, 1, 1, 4, 4);
 		Place(1, 1, 1, 0);
 		Place(2, 9, 3, 180);
@@ -108,7 +99,7 @@ public class TankTests : GameTest
 	[Fact]
 	public void OnSetLevelSyncsBricksByName()
 	{
-		Offline();
+		OpenGameplay();
 		GameplayManager.instance.OnSetLevel(0, 0, 0, 0, 9, 7, 180, 0, new[] { 1, 0, 1, 1, 1, 1, 1, 0 }, 30, 0);
 		Assert.False(GameObject.Find("Brick 1").GetComponent<MeshRenderer>().enabled);
 		Assert.False(GameObject.Find("Brick 7").GetComponent<MeshRenderer>().enabled);
@@ -122,7 +113,7 @@ public class TankTests : GameTest
 	[Fact]
 	public void TheRoundEndsWhenTheScoreReaches60Or0()
 	{
-		Offline();
+		OpenGameplay();
 		Place(1, 4, 0, 0);
 		GameplayManager.instance.OnSetLevel(4, 0, 0, 0, 9, 7, 180, 0, new[] { 1, 1, 1, 1, 1, 1, 1, 1 }, 55, 0);
 		Orders(5, 4);
