@@ -68,7 +68,7 @@ namespace UnityEngine
 			return tokens;
 		}
 
-		internal static void BuildScene(string name) { Build(Read(name + ".txt"), null, null); }
+		internal static void BuildScene(string name) { Build(Read(name + ".txt"), null); }
 
 		internal static GameObject Prefab(string name)
 		{
@@ -82,7 +82,7 @@ namespace UnityEngine
 
 		// Builds the objects of a layout into the scene; the first object is renamed when asked.
 		// Scripts of active objects get Awake once everything is built.
-		internal static GameObject Build(Node node, string rootName, Transform parent)
+		internal static GameObject Build(Node node, string rootName)
 		{
 			Dictionary<string, GameObject> built = new Dictionary<string, GameObject>();
 			GameObject first = null;

@@ -33,7 +33,7 @@ namespace UnityEngine
 		public static Object Instantiate(Object original)
 		{
 			GameObject template = (GameObject) original;
-			return Layout.Build(template.hTemplate, template.name + "(Clone)", null);
+			return Layout.Build(template.hTemplate, template.name + "(Clone)");
 		}
 
 		public static void Destroy(Object target) { Engine.hDestroyQueue.Add(target); }
