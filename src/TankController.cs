@@ -167,12 +167,9 @@ public class TankController : MonoBehaviour
 
 	static BrickWall StandingBrickAt(int x, int z)
 	{
-		foreach(GameObject hObject in GameObject.FindGameObjectsWithTag("Bricks"))
-		{
-			BrickWall hBrick = hObject.GetComponent<BrickWall>();
-			if(hBrick.IsStanding() && Mathf.RoundToInt(hObject.transform.position.x) == x && Mathf.RoundToInt(hObject.transform.position.z) == z)
-				return hBrick;
-		}
+		GameObject hObject = FindAt("Bricks", x, z);
+		if(hObject != null && hObject.GetComponent<BrickWall>().IsStanding())
+			return hObject.GetComponent<BrickWall>();
 
 		return null;
 	}
