@@ -123,6 +123,7 @@ public class NetworkTests : GameTest
 		foe.Send("info");
 		Assert.DoesNotContain(foe.Until("info|"), line => line.StartsWith("chat|"));
 
+		Run(30f);
 		mate.Send("chat|1|7|Mate|go left");
 		RunUntil(() => TextsOf("<color=#8791bd>Mate</color>:  go left").Length == 1);
 		GameObject message = Engine.ActiveObjects().Last(go => go.name == "ChatMessage(Clone)");
