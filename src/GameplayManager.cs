@@ -630,7 +630,7 @@ public class GameplayManager : MonoBehaviour
 		++ iTurnTanksDestroyed;
 
 		// if this is your destroyed enemy, add this to the counter
-		if(bAllowBattleExperience)
+		if(bAllowBattleExperience && ((nTank == 1 && iTeam == 2) || (nTank == 2 && iTeam == 1)))
 			++ iTanksDestroyed;
 
 		if((nTank == 1 && iTeam == 2) || (nTank == 2 && iTeam == 1))

@@ -105,19 +105,24 @@ public class RoundTests : GameTest
 		NoErrors();
 	}
 
-	[Fact]
-	public void DestroyingAnEnemyTankIsNoPacifistRound()
+	// The player's rocket destroys the enemy tank (facing 180), or misses while the enemy's
+	// rocket destroys the player's own tank (facing 0).
+	[Theory]
+	[InlineData(180, 4, 0, 1)]
+	[InlineData(0, 6, 1, 0)]
+	public void OnlyDestroyingAnEnemyTankIsNoPacifistRound(int yaw, int enemyOrder, int pacifist, int tanks)
 	{
 		OpenGameplay();
 		GameplayManager.instance.OnSetTurn(1, 1, 1, 4, 4);
-		Tank(1).OnSetTransform(0, 2, 180, false);
+		Tank(1).OnSetTransform(0, 2, yaw, false);
+		Tank(2).OnSetTransform(yaw == 180 ? 0 : 3, yaw == 180 ? 0 : 2, 270, false);
 		Engine.Tap("Gameplay", "OnFireHeavyButtonPressed", null);
-		GameplayManager.instance.OnTankOrders(6, 4);
+		GameplayManager.instance.OnTankOrders(6, enemyOrder);
 		Run(0.5f);
 		GameplayManager.instance.OnFinishGame(1);
 		Run(10f);
-		Assert.Equal(0, PlayerPrefs.GetInt("achievement_pacifist"));
-		Assert.Equal(1, PlayerPrefs.GetInt("achievement_tanks"));
+		Assert.Equal(pacifist, PlayerPrefs.GetInt("achievement_pacifist"));
+		Assert.Equal(tanks, PlayerPrefs.GetInt("achievement_tanks"));
 	}
 }
 
