@@ -1,5 +1,6 @@
-// The start: a console host standing in for the Unity player. It loads scene 0, runs frames at a
-// fixed step of 1/30 s in real time until the game quits, and takes typed commands between frames.
+// The start: a console host standing in for the Unity player and its device. It takes the screen
+// (default 1280 x 720) and the game time of one frame (default 1/30 s) as arguments, loads scene 0,
+// runs frames in real time until the game quits, and takes typed commands between frames.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -9,10 +10,20 @@ using UnityEngine;
 
 static class Program
 {
-	const float Step = 1f / 30f;
-
-	static int Main()
+	static int Main(string[] args)
 	{
+		float[] device = { 1280, 720, 1f / 30f };
+		for(int n = 0; n < args.Length && n < device.Length; ++n)
+		{
+			if(!float.TryParse(args[n], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out device[n]) || device[n] <= 0)
+			{
+				Console.WriteLine("usage: Host [width height [frame seconds]]");
+				return 1;
+			}
+		}
+		Engine.SetScreen((int) device[0], (int) device[1], Screen.dpi);
+		float step = device[2];
+
 		BlockingCollection<string> commands = new BlockingCollection<string>();
 		Thread reader = new Thread(() =>
 		{
@@ -31,8 +42,8 @@ static class Program
 		while(!Engine.HasQuit)
 		{
 			int loads = Engine.LoadCount;
-			Engine.Step(Step);
-			next += Step;
+			Engine.Step(step);
+			next += step;
 			// One command a frame, as taps come from a person, and none before a new scene started.
 			if(loads == Engine.LoadCount && clock.Elapsed.TotalSeconds >= waitUntil && commands.TryTake(out string command))
 			{

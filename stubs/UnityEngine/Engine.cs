@@ -320,7 +320,7 @@ namespace UnityEngine
 				.Select(t => PathOf(t.gameObject) + ": " + t.text.Replace("\n", " | "));
 		}
 
-		// An object's texts, images, renderers and groups, its children's too.
+		// An object's texts, images, renderers, groups, camera and bloom, its children's too.
 		public static IEnumerable<string> Describe(GameObject go)
 		{
 			string path = PathOf(go) + (go.activeInHierarchy ? string.Empty : " (inactive)");
@@ -334,6 +334,10 @@ namespace UnityEngine
 					yield return path + " MeshRenderer " + (renderer.enabled ? "shown" : "hidden") + " at " + go.transform.position;
 				else if(c is CanvasGroup group)
 					yield return path + " CanvasGroup alpha " + group.alpha.ToString("0.###", CultureInfo.InvariantCulture);
+				else if(c is Camera camera)
+					yield return path + " Camera at " + go.transform.position;
+				else if(c is UnityStandardAssets.ImageEffects.BloomOptimized bloom)
+					yield return path + " BloomOptimized " + (bloom.enabled ? "on" : "off") + " intensity " + bloom.intensity.ToString("0.###", CultureInfo.InvariantCulture);
 			}
 			foreach(Transform child in go.transform.hChildren)
 				foreach(string line in Describe(child.gameObject))
