@@ -105,17 +105,17 @@ public class RoundTests : GameTest
 		NoErrors();
 	}
 
-	// The player's rocket destroys the enemy tank (facing 180), or misses while the enemy's
-	// rocket destroys the player's own tank (facing 0).
+	// The player's rocket destroys the enemy tank below it, or misses while the enemy's rocket
+	// destroys the player's own tank.
 	[Theory]
-	[InlineData(180, 4, 0, 1)]
-	[InlineData(0, 6, 1, 0)]
-	public void OnlyDestroyingAnEnemyTankIsNoPacifistRound(int yaw, int enemyOrder, int pacifist, int tanks)
+	[InlineData(180, 0, 0, 4, 0, 1)]
+	[InlineData(0, 3, 2, 6, 1, 0)]
+	public void OnlyDestroyingAnEnemyTankIsNoPacifistRound(int yaw, int enemyX, int enemyZ, int enemyOrder, int pacifist, int tanks)
 	{
 		OpenGameplay();
 		GameplayManager.instance.OnSetTurn(1, 1, 1, 4, 4);
 		Tank(1).OnSetTransform(0, 2, yaw, false);
-		Tank(2).OnSetTransform(yaw == 180 ? 0 : 3, yaw == 180 ? 0 : 2, 270, false);
+		Tank(2).OnSetTransform(enemyX, enemyZ, 270, false);
 		Engine.Tap("Gameplay", "OnFireHeavyButtonPressed", null);
 		GameplayManager.instance.OnTankOrders(6, enemyOrder);
 		Run(0.5f);
