@@ -94,8 +94,8 @@ public class ChatManager : MonoBehaviour
 			string mes = sReceivedChats[0];
 			sReceivedChats.RemoveAt( 0 );
 			// Messages must be "rank:name:text"; a non-numeric rank or fewer than three parts
-			// drops the message. Extra colons in the text split it and cut it short.
-			string[] mes_parts = mes == null ? new string[0] : mes.Split( ':' );
+			// drops the message. Colons in the text stay part of it.
+			string[] mes_parts = mes == null ? new string[0] : mes.Split( new char[] { ':' }, 3 );
 			int rank;
 			if ( mes_parts.Length >= 3 && int.TryParse( mes_parts[0], out rank ) )
 			{

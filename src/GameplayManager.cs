@@ -858,9 +858,6 @@ public class GameplayManager : MonoBehaviour
 	{
 		GameObject hInfoTeam1 = (GameObject) Instantiate(Resources.Load("PopBalloon", typeof(GameObject)));
 		hInfoTeam1.GetComponent<PopBalloon>().OnLaunch(1, iTeam, hTarget, delay, text, 1.25F, 1.5F, 0.0F);
-
-		GameObject hInfoTeam2 = (GameObject) Instantiate(Resources.Load("PopBalloon", typeof(GameObject)));
-		hInfoTeam2.GetComponent<PopBalloon>().OnLaunch(1, iTeam, hTarget, delay, text, 1.25F, 1.5F, 0.0F);
 	}
 
 	/// <summary>
@@ -1486,7 +1483,7 @@ public class GameplayManager : MonoBehaviour
 			
 			OnRefreshPlayerProfile();
 		}
-		else if(player_name.Length < 4)
+		else if(player_name.Length < 3)
 		{
 			LaunchInfoBalloon("Your name is too short!", GameObject.Find("PlayerNameInfoTarget"), 0.0F);
 		}
@@ -2299,7 +2296,8 @@ print("Runda zakończona!");
 	}
 
 	/// <summary>
-	/// Whichever of OnSetTurn or OnSetModerator arrives first performs the initial spawn.
+	/// Whichever of OnSetTurn or OnSetModerator arrives first performs the initial spawn; the first
+	/// OnSetTurn still starts the round.
 	/// </summary>
 	public void OnSetModerator(int iMod)
 	{
@@ -2309,7 +2307,6 @@ print("Runda zakończona!");
 		{
 			OnSpawnTank(1);
 			OnSpawnTank(2);
-			bFreshStart = false;
 		}
 	}
 
@@ -2555,7 +2552,7 @@ print("Runda zakończona!");
 		else
 			PanelPlayerGroup.transform.Find("ExpText").GetComponent<Text>().enabled							= false;
 
-		PanelPlayerGroup.transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount		= Mathf.Clamp01(((float) (iPlayerExperience - iLevelMin)) / (iLevelMax - iLevelMin));
+		PanelPlayerGroup.transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount		= iPlayerRank < 50 ? Mathf.Clamp01(((float) (iPlayerExperience - iLevelMin)) / (iLevelMax - iLevelMin)) : 1.0f;
 		PanelPlayerGroup.transform.Find("VotingPowerText").GetComponent<Text>().text						= "<color=#b2b2b2>YOUR VOTING POWER: </color>" + iPlayerRank;
 		PanelPlayerGroup.transform.Find("PlayerStatus/LevelStatusText").GetComponent<Text>().text			= "LV." + iPlayerRank;
 		
@@ -2586,7 +2583,7 @@ print("Runda zakończona!");
 		int iLevelMin = (int) Mathf.Pow(iPlayerRank, 2) * 120;
 		int iLevelMax = (int) Mathf.Pow(Mathf.Min(iPlayerRank + 1, 50), 2) * 120;
 
-		GameObject.Find("FinishSummaryBarContent").transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount	= Mathf.Clamp01(((float) (iPlayerExperience - iLevelMin)) / (iLevelMax - iLevelMin));
+		GameObject.Find("FinishSummaryBarContent").transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount	= iPlayerRank < 50 ? Mathf.Clamp01(((float) (iPlayerExperience - iLevelMin)) / (iLevelMax - iLevelMin)) : 1.0f;
 		GameObject.Find("FinishSummaryBarContent").transform.Find("PlayerStatus/LevelStatusText").GetComponent<Text>().text			= "LV." + iPlayerRank;
 		
 		// calculate the symbol

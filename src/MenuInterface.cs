@@ -710,7 +710,7 @@ public class MenuInterface : MonoBehaviour
 
 			OnRefreshPlayerData(0);
 
-		}else if(sText.Length < 4)
+		}else if(sText.Length < 3)
 		{
 			
 			LaunchInfoBalloon("Your name is too short!", GameObject.Find("PlayerNameInfoTarget"), 0f);
@@ -772,9 +772,8 @@ public class MenuInterface : MonoBehaviour
 			
 		}
 		
-		// At rank 50 the divisor is zero; float division then gives NaN or infinity, which Clamp01
-		// is relied on to turn into a fill value.
-		PanelPlayerGroup.transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount = Mathf.Clamp01( (float) (iCurrentExperience - iCurrentRankExp) / (float) (iNextRankExp - iCurrentRankExp));
+		// At rank 50 the divisor is zero, so the bar is full instead.
+		PanelPlayerGroup.transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount = iRank < 50 ? Mathf.Clamp01( (float) (iCurrentExperience - iCurrentRankExp) / (float) (iNextRankExp - iCurrentRankExp)) : 1f;
 		
 		PanelPlayerGroup.transform.Find("VotingPowerText").GetComponent<Text>().text = "<color=#b2b2b2>YOUR VOTING POWER: </color>" + iRank;
 		PanelPlayerGroup.transform.Find("PlayerStatus/LevelStatusText").GetComponent<Text>().text = "LV." + iRank;
@@ -841,7 +840,7 @@ public class MenuInterface : MonoBehaviour
 		
 		PanelPlayerGroup.transform.Find("PlayerStatus/NameStatusText").GetComponent<Text>().text = rank_name + " " + PlayerPrefs.GetString("player_name");
 		
-		StatusBar.transform.Find("StatusProgress").GetComponent<Image>().fillAmount = Mathf.Clamp01((float) (iCurrentExperience - iCurrentRankExp) / (float) (iNextRankExp - iCurrentRankExp));
+		StatusBar.transform.Find("StatusProgress").GetComponent<Image>().fillAmount = iRank < 50 ? Mathf.Clamp01((float) (iCurrentExperience - iCurrentRankExp) / (float) (iNextRankExp - iCurrentRankExp)) : 1f;
 		StatusBar.transform.Find("LevelStatusText").GetComponent<Text>().text = "LV." + iRank;
 		StatusBar.transform.Find("NameStatusText").GetComponent<Text>().text = rank_name + " " + PlayerPrefs.GetString("player_name");
 		StatusBar.transform.Find("RankStatusImage").GetComponent<Image>().overrideSprite = RankSprites[iRankSpriteIndex];
@@ -954,12 +953,7 @@ public class MenuInterface : MonoBehaviour
 	public void LaunchInfoBalloon( string text, GameObject hTarget, float delay )
 	{
 
-		// Two identical balloons are spawned with the same text and target.
 		GameObject hPopBalloon = (GameObject) Instantiate(Resources.Load("PopBalloon", typeof(GameObject)));
-		
-		hPopBalloon.GetComponent<PopBalloon>().OnLaunch(1, iTeam, hTarget, delay, text, 1.25f, 1.5f, 0f);
-
-		hPopBalloon = (GameObject) Instantiate(Resources.Load("PopBalloon", typeof(GameObject)));
 		
 		hPopBalloon.GetComponent<PopBalloon>().OnLaunch(1, iTeam, hTarget, delay, text, 1.25f, 1.5f, 0f);
 

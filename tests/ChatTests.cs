@@ -27,7 +27,7 @@ public class ChatTests : GameTest
 			GameplayManager.instance.OnReceiveChat(message);
 		Run(0.2f);
 		Assert.Single(TextsOf("Ann"));
-		Assert.Contains("<color=#8791bd>Ann</color>:  hi<color", TextsOf("Ann")[0]);
+		Assert.Contains("<color=#8791bd>Ann</color>:  hi:there<color", TextsOf("Ann")[0]);
 		Assert.Empty(TextsOf("Bob"));
 
 		for(int n = 0; n < 10; n++)

@@ -130,7 +130,7 @@ public class GameMenuTests : GameTest
 		Run(1f);
 		Assert.Null(GameObject.Find("TankControlsGroup"));
 		Assert.Equal("MainCanvas", GameObject.Find("PanelGroup").transform.parent.name);
-		Assert.Equal(2, TextsOf("BalloonText: Tap to set your name!").Length);
+		Assert.Single(TextsOf("BalloonText: Tap to set your name!"));
 
 		Engine.Tap("Gameplay", "OnAchievementsButtonPressed", null);
 		Near(Vector3.zero, GameObject.Find("PanelAcheivementsGroup").transform.localPosition);
@@ -162,7 +162,7 @@ public class GameMenuTests : GameTest
 		Engine.Step(Frame);
 
 		Assert.Equal("Guest", PlayerPrefs.GetString("player_name"));
-		Assert.Equal(2, TextsOf("BalloonText: Your name is too short!").Length);
+		Assert.Single(TextsOf("BalloonText: Your name is too short!"));
 		Run(2.5f);
 		Assert.Empty(TextsOf("BalloonText"));
 	}

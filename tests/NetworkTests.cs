@@ -124,8 +124,8 @@ public class NetworkTests : GameTest
 		Assert.DoesNotContain(foe.Until("info|"), line => line.StartsWith("chat|"));
 
 		Run(30f);
-		mate.Send("chat|1|7|Mate|go left");
-		RunUntil(() => TextsOf("<color=#8791bd>Mate</color>:  go left").Length == 1);
+		mate.Send("chat|1|7|Mate|go left: now");
+		RunUntil(() => TextsOf("<color=#8791bd>Mate</color>:  go left: now").Length == 1);
 		GameObject message = Engine.ActiveObjects().Last(go => go.name == "ChatMessage(Clone)");
 		Assert.Equal("Ranks01_6", message.GetComponentInChildren<Image>().overrideSprite.name);
 		NoErrors();

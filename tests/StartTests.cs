@@ -20,13 +20,16 @@ public class StartTests : GameTest
 	}
 
 	[Fact]
-	public void GameplaySceneStartsWithoutAnError()
+	public void TheFirstTurnStartsTheRoundAlsoAfterAnEarlierModerator()
 	{
 		OpenGameplay();
+		GameplayManager.instance.OnSetModerator(1);
+		GameplayManager.instance.OnSetTurn(1, 1, 0, 4, 4);
 		Run(1);
 
-		Assert.NotNull(GameplayManager.instance);
 		Assert.False(GameObject.Find("FinishGroup") != null);
+		Assert.False(Image("LoadingImage").enabled);
+		Assert.Contains("sound: GameAmbient (loop)", Engine.Reports);
 		NoErrors();
 	}
 }
