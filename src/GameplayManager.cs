@@ -53,7 +53,7 @@ public class GameplayManager : MonoBehaviour
 	private Text										UpButtonText;
 	private Text										DownButtonText;
 	private Text										LeftButtonText;
-	private Text										RighButtonText;
+	private Text										RightButtonText;
 	private Text										WaitButtonText;
 	private Text										FireNormalButtonText;
 	private Text										FireHeavyButtonText;
@@ -250,7 +250,7 @@ public class GameplayManager : MonoBehaviour
 		UpButtonText			= GameObject.Find("UpButton").GetComponentInChildren<Text>();
 		DownButtonText			= GameObject.Find("DownButton").GetComponentInChildren<Text>();
 		LeftButtonText			= GameObject.Find("LeftButton").GetComponentInChildren<Text>();
-		RighButtonText			= GameObject.Find("RightButton").GetComponentInChildren<Text>();
+		RightButtonText			= GameObject.Find("RightButton").GetComponentInChildren<Text>();
 		WaitButtonText			= GameObject.Find("WaitButton").GetComponentInChildren<Text>();
 		FireNormalButtonText	= GameObject.Find("FireNormalButton").GetComponentInChildren<Text>();
 		FireHeavyButtonText		= GameObject.Find("FireHeavyButton").GetComponentInChildren<Text>();
@@ -1028,9 +1028,9 @@ public class GameplayManager : MonoBehaviour
 			// spot compared against the tanks.
 			vImagesGroupPosition.y -= 1.4F;
 
-			Vector3 vControlsVieportPosition	= Camera.main.WorldToViewportPoint(vImagesGroupPosition);
-			Vector3 vTank1VieportPosition		= Camera.main.WorldToViewportPoint(hTank1.transform.position);
-			Vector3 vTank2VieportPosition		= Camera.main.WorldToViewportPoint(hTank2.transform.position);
+			Vector3 vControlsViewportPosition	= Camera.main.WorldToViewportPoint(vImagesGroupPosition);
+			Vector3 vTank1ViewportPosition		= Camera.main.WorldToViewportPoint(hTank1.transform.position);
+			Vector3 vTank2ViewportPosition		= Camera.main.WorldToViewportPoint(hTank2.transform.position);
 
 			float iFadeOutOpacity = 0.4f;
 			float iFadeOutDistance = 0;
@@ -1042,7 +1042,7 @@ public class GameplayManager : MonoBehaviour
 
 			if(iTeam == 1)
 			{
-				iFadeOutDistance = Vector2.Distance(vControlsVieportPosition, vTank1VieportPosition);
+				iFadeOutDistance = Vector2.Distance(vControlsViewportPosition, vTank1ViewportPosition);
 
 				if(iFadeOutDistance < iMinFadeOutDistance)
 				{
@@ -1052,7 +1052,7 @@ public class GameplayManager : MonoBehaviour
 				{
 					if(!hTank2.GetComponent<TankController>().IsInGrass())
 					{
-						iFadeOutDistance = Vector2.Distance(vControlsVieportPosition, vTank2VieportPosition);
+						iFadeOutDistance = Vector2.Distance(vControlsViewportPosition, vTank2ViewportPosition);
 
 						if(iFadeOutDistance < iMinFadeOutDistance)
 							bNeedFading = true;
@@ -1061,7 +1061,7 @@ public class GameplayManager : MonoBehaviour
 			}
 			else if(iTeam == 2)
 			{
-				iFadeOutDistance = Vector2.Distance(vControlsVieportPosition, vTank2VieportPosition);
+				iFadeOutDistance = Vector2.Distance(vControlsViewportPosition, vTank2ViewportPosition);
 
 				if(iFadeOutDistance < iMinFadeOutDistance)
 				{
@@ -1071,7 +1071,7 @@ public class GameplayManager : MonoBehaviour
 				{
 					if(!hTank1.GetComponent<TankController>().IsInGrass())
 					{
-						iFadeOutDistance = Vector2.Distance(vControlsVieportPosition, vTank1VieportPosition);
+						iFadeOutDistance = Vector2.Distance(vControlsViewportPosition, vTank1ViewportPosition);
 						
 						if(iFadeOutDistance < iMinFadeOutDistance)
 							bNeedFading = true;
@@ -1721,14 +1721,14 @@ public class GameplayManager : MonoBehaviour
 		if(!bVoted)
 		{
 			iVotes[1] += iPlayerRank;
-			SetVotesText(RighButtonText, iVotes[1]);
+			SetVotesText(RightButtonText, iVotes[1]);
 			
 			bVoted = true;
 			
 			NetworkManager.instance.OnSendOrder(iTeam, iTurn, 1, iPlayerRank, iPlayerScore);
 			LaunchExperience(
 				iPlayerRank,
-				RighButtonText.transform.position,
+				RightButtonText.transform.position,
 				RankGroup.transform.position,
 				1.0F,
 				1.0F,
@@ -1966,7 +1966,7 @@ public class GameplayManager : MonoBehaviour
 		SetVotesText(UpButtonText, 0);
 		SetVotesText(DownButtonText, 0);
 		SetVotesText(LeftButtonText, 0);
-		SetVotesText(RighButtonText, 0);
+		SetVotesText(RightButtonText, 0);
 		WaitButtonText.text			= string.Empty;
 		FireHeavyButtonText.text	= string.Empty;
 		FireNormalButtonText.text	= string.Empty;
@@ -1997,7 +1997,7 @@ public class GameplayManager : MonoBehaviour
 	/// Re-enables the normal fire button after the delay, unless the player has voted in the
 	/// meantime.
 	/// </summary>
-	IEnumerator OnAvtivateImage(float time)
+	IEnumerator OnActivateImage(float time)
 	{
 		yield return new WaitForSeconds(time);
 
@@ -2142,7 +2142,7 @@ public class GameplayManager : MonoBehaviour
 			else
 			{
 				FireNormalImage.color = cInactiveColor;
-				StartCoroutine(OnAvtivateImage(1.0f));
+				StartCoroutine(OnActivateImage(1.0f));
 			}
 
 			if(fFireHeavyTime == 4)
@@ -2258,7 +2258,7 @@ print("Runda zakończona!");
 		iPlayersCount = (iTeam2Players < 1000) ? iTeam2Players.ToString() : (iTeam2Players / 1000.0F).ToString("F1") + "k";
 		Tank2BarText.text = iPlayersCount + iPlayerText;
 
-		// reload apropriate heavy time
+		// reload appropriate heavy time
 		int iHeavyTimeApplied = 0;
 		if(iTeam == 1)
 			iHeavyTimeApplied = iFireHeavyTank1;
@@ -2319,7 +2319,7 @@ print("Runda zakończona!");
 			SetVotesText(LeftButtonText, order_0);
 			iVotes[0] = order_0;
 			
-			SetVotesText(RighButtonText, order_1);
+			SetVotesText(RightButtonText, order_1);
 			iVotes[1] = order_1;
 			
 			SetVotesText(UpButtonText, order_2);
@@ -2374,7 +2374,7 @@ print("Runda zakończona!");
 				if(n == 0)
 					hMostVotedTexts.Add(LeftButtonText);
 				else if(n == 1)
-					hMostVotedTexts.Add(RighButtonText);
+					hMostVotedTexts.Add(RightButtonText);
 				else if(n == 2)
 					hMostVotedTexts.Add(UpButtonText);
 				else if(n == 3)
@@ -2391,7 +2391,7 @@ print("Runda zakończona!");
 				if(n == 0)
 					hLeastVotedTexts.Add(LeftButtonText);
 				else if(n == 1)
-					hLeastVotedTexts.Add(RighButtonText);
+					hLeastVotedTexts.Add(RightButtonText);
 				else if(n == 2)
 					hLeastVotedTexts.Add(UpButtonText);
 				else if(n == 3)
@@ -2964,7 +2964,7 @@ print("Runda zakończona!");
 		// wait for close buttons to scale in
 		yield return new WaitForSeconds(0.6F);
 
-		// launch adertisement video!
+		// launch advertisement video!
 		if(PlayerPrefs.GetInt("AdsRemoved", 0) == 0)
 		{
 			Ads iAds = GameObject.Find("Ads").GetComponent<Ads>();
