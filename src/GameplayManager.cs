@@ -536,8 +536,7 @@ public class GameplayManager : MonoBehaviour
 			// 1080..1920, so 1500 experience fills the bar to 0.5.
 			float iLevelMin = 120 * Mathf.Pow(iPlayerRank, 2);
 			float iLevelMax = 120 * Mathf.Pow(iPlayerRank + 1, 2);
-			float iLevelProgress = Mathf.Clamp01((float) (iPlayerExperience - iLevelMin) / (float) (iLevelMax - iLevelMin));
-			RankProgress.fillAmount = iLevelProgress;
+			RankProgress.fillAmount = Mathf.Clamp01((iPlayerExperience - iLevelMin) / (iLevelMax - iLevelMin));
 
 			OnRefreshPlayerProfile();
 		}
@@ -897,7 +896,7 @@ public class GameplayManager : MonoBehaviour
 		Color		iStartColor = targetImage.color;
 
 		float		iImageAlpha = targetImage.color.a;
-		targetImage.color = new Color(1.0f, 1.0f, 1.0f, Mathf.Clamp01(1.0f * iImageAlpha * 5.0F));
+		targetImage.color = new Color(1.0f, 1.0f, 1.0f, Mathf.Clamp01(iImageAlpha * 5.0F));
 
 		yield return new WaitForSeconds(0.2f);
 
@@ -910,7 +909,7 @@ public class GameplayManager : MonoBehaviour
 	IEnumerator OnEnlightImage(Image targetImage, Color startColor)
 	{
 		float		iImageAlpha = targetImage.color.a;
-		targetImage.color = new Color(1.0f, 1.0f, 1.0f, Mathf.Clamp01(1.0f * iImageAlpha * 5.0F));
+		targetImage.color = new Color(1.0f, 1.0f, 1.0f, Mathf.Clamp01(iImageAlpha * 5.0F));
 
 		yield return new WaitForSeconds(0.2f);
 
@@ -919,13 +918,11 @@ public class GameplayManager : MonoBehaviour
 
 	IEnumerator OnEnlightImage(Image targetImage, Color startColor, Color enlightColor)
 	{
-		Color		iNormalColor = startColor;
-
 		targetImage.color = enlightColor;
 
 		yield return new WaitForSeconds(0.2f);
 
-		targetImage.color = iNormalColor;
+		targetImage.color = startColor;
 	}
 
 	IEnumerator OnBlinkImage(Image targetImage)
@@ -1424,7 +1421,7 @@ public class GameplayManager : MonoBehaviour
 		{
 			yield return null;
 			
-			string text = iNativeKeyboard.text as string;
+			string text = iNativeKeyboard.text;
 			if(iNativeKeyboard.text.Length > 48)
 				text = text.Substring(0, 48);
 			
@@ -1475,7 +1472,7 @@ public class GameplayManager : MonoBehaviour
 			NetworkManager.instance.OnChangeName(text);
 		}
 
-		string player_name = iNativeKeyboard.text as string;
+		string player_name = iNativeKeyboard.text;
 		player_name = StripUnallowedPlayerNameCharacters(player_name);
 		if(iNativeKeyboard.done && player_name.Length > 2 && player_name.Length < 9)
 		{
@@ -2897,9 +2894,9 @@ print("Runda zakończona!");
 			// The place bonus scales from 10% with no teammates to 100% at 100 or more players.
 			// For example 1000 with 50 players gives 1000 * 0.55 = 550.
 			if(iTeam == 1)
-				iExpAmount = (int) (iExpAmount * Mathf.Lerp(0.1F, 1.0F, Mathf.Clamp01((float) iTeam1PlayersCount / 100.0F)));
+				iExpAmount = (int) (iExpAmount * Mathf.Lerp(0.1F, 1.0F, Mathf.Clamp01(iTeam1PlayersCount / 100.0F)));
 			else if(iTeam == 2)
-				iExpAmount = (int) (iExpAmount * Mathf.Lerp(0.1F, 1.0F, Mathf.Clamp01((float) iTeam2PlayersCount / 100.0F)));
+				iExpAmount = (int) (iExpAmount * Mathf.Lerp(0.1F, 1.0F, Mathf.Clamp01(iTeam2PlayersCount / 100.0F)));
 		}
 
 		string player_place_element = string.Empty;

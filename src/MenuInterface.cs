@@ -773,14 +773,14 @@ public class MenuInterface : MonoBehaviour
 		}
 		
 		// At rank 50 the divisor is zero, so the bar is full instead.
-		PanelPlayerGroup.transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount = iRank < 50 ? Mathf.Clamp01( (float) (iCurrentExperience - iCurrentRankExp) / (float) (iNextRankExp - iCurrentRankExp)) : 1f;
+		PanelPlayerGroup.transform.Find("PlayerStatus/StatusProgress").GetComponent<Image>().fillAmount = iRank < 50 ? Mathf.Clamp01( (float) (iCurrentExperience - iCurrentRankExp) / (iNextRankExp - iCurrentRankExp)) : 1f;
 		
 		PanelPlayerGroup.transform.Find("VotingPowerText").GetComponent<Text>().text = "<color=#b2b2b2>YOUR VOTING POWER: </color>" + iRank;
 		PanelPlayerGroup.transform.Find("PlayerStatus/LevelStatusText").GetComponent<Text>().text = "LV." + iRank;
 		
 		// Five levels share one rank sprite, e.g. levels 15..19 give index 3; level 50 would give
 		// 10, so the clamp keeps it at 9, the last named rank.
-		int iRankSpriteIndex = (int) Mathf.Clamp( Mathf.Floor( (float) iRank / (float) 5), 0f, 9f);
+		int iRankSpriteIndex = (int) Mathf.Clamp( Mathf.Floor( iRank / 5f), 0f, 9f);
 		
 		PanelPlayerGroup.transform.Find("PlayerStatus/RankStatusImage").GetComponent<Image>().overrideSprite = RankSprites[iRankSpriteIndex];
 		
@@ -840,7 +840,7 @@ public class MenuInterface : MonoBehaviour
 		
 		PanelPlayerGroup.transform.Find("PlayerStatus/NameStatusText").GetComponent<Text>().text = rank_name + " " + PlayerPrefs.GetString("player_name");
 		
-		StatusBar.transform.Find("StatusProgress").GetComponent<Image>().fillAmount = iRank < 50 ? Mathf.Clamp01((float) (iCurrentExperience - iCurrentRankExp) / (float) (iNextRankExp - iCurrentRankExp)) : 1f;
+		StatusBar.transform.Find("StatusProgress").GetComponent<Image>().fillAmount = iRank < 50 ? Mathf.Clamp01((float) (iCurrentExperience - iCurrentRankExp) / (iNextRankExp - iCurrentRankExp)) : 1f;
 		StatusBar.transform.Find("LevelStatusText").GetComponent<Text>().text = "LV." + iRank;
 		StatusBar.transform.Find("NameStatusText").GetComponent<Text>().text = rank_name + " " + PlayerPrefs.GetString("player_name");
 		StatusBar.transform.Find("RankStatusImage").GetComponent<Image>().overrideSprite = RankSprites[iRankSpriteIndex];
@@ -855,14 +855,12 @@ public class MenuInterface : MonoBehaviour
 		
 		RankSymbol.GetComponent<Image>().overrideSprite =  RankSprites[iRankSpriteIndex];
 		
-		// Unlike iNextRankExp, this next-rank value is not capped at 50, so at rank 50 the fill
+		// Unlike iNextRankExp, fNextRankExp is not capped at 50, so at rank 50 the fill
 		// computes (300000-300000)/(312120-300000) = 0.
-		float iCurrentRank = 120f * Mathf.Pow(iRank, 2);
-		float iNextRank = 120f * Mathf.Pow((iRank + 1), 2);
+		float fCurrentRankExp = 120f * Mathf.Pow(iRank, 2);
+		float fNextRankExp = 120f * Mathf.Pow((iRank + 1), 2);
 		
-		float RankProgress_Value = Mathf.Clamp01(((float) iCurrentExperience - iCurrentRank) / (iNextRank - iCurrentRank));
-		
-		RankProgress.fillAmount = RankProgress_Value;
+		RankProgress.fillAmount = Mathf.Clamp01((iCurrentExperience - fCurrentRankExp) / (fNextRankExp - fCurrentRankExp));
 		
 	}
 
@@ -891,7 +889,7 @@ public class MenuInterface : MonoBehaviour
 			}else
 			{
 
-				int iRankSpriteIndex = (int) Mathf.Clamp( Mathf.Floor( (float) int.Parse(tank_1_ranking[i, 1]) / (float) 5), 0f, 9f);
+				int iRankSpriteIndex = (int) Mathf.Clamp( Mathf.Floor( int.Parse(tank_1_ranking[i, 1]) / 5f), 0f, 9f);
 
 				StatsDemocracyList.transform.Find("Player" + player_index + "Item/RankImage").GetComponent<Image>().color = new Color(1f, 1f, 1f, 1f);
 				StatsDemocracyList.transform.Find("Player" + player_index + "Item/RankImage").GetComponent<Image>().overrideSprite = RankSprites[iRankSpriteIndex];
@@ -920,7 +918,7 @@ public class MenuInterface : MonoBehaviour
 			}else
 			{
 				
-				int iRankSpriteIndex = (int) Mathf.Clamp( Mathf.Floor( (float) int.Parse(tank_2_ranking[i, 1]) / (float) 5), 0f, 9f);
+				int iRankSpriteIndex = (int) Mathf.Clamp( Mathf.Floor( int.Parse(tank_2_ranking[i, 1]) / 5f), 0f, 9f);
 				
 				StatsFreedomList.transform.Find("Player" + player_index + "Item/RankImage").GetComponent<Image>().color = new Color(1f, 1f, 1f, 1f);
 				StatsFreedomList.transform.Find("Player" + player_index + "Item/RankImage").GetComponent<Image>().overrideSprite = RankSprites[iRankSpriteIndex];
@@ -967,7 +965,7 @@ public class MenuInterface : MonoBehaviour
 		float iOpacity = targetImage.color.a;
 		
 		// Alpha is raised to five times its value, capped at 1, for the 0.2s flash.
-		targetImage.color = new Color(1f, 1f, 1f, Mathf.Clamp01(1f * iOpacity * 5));
+		targetImage.color = new Color(1f, 1f, 1f, Mathf.Clamp01(iOpacity * 5));
 		
 		yield return new WaitForSeconds(0.2f);
 		
@@ -978,13 +976,11 @@ public class MenuInterface : MonoBehaviour
 	private IEnumerator OnEnlightImage( Image targetImage, Color startColor, Color enlightColor )
 	{
 
-		Color normal_color = startColor;
-
 		targetImage.color = enlightColor;
 
 		yield return new WaitForSeconds(0.2f);
 		
-		targetImage.color = normal_color;
+		targetImage.color = startColor;
 
 	}
 
