@@ -1293,11 +1293,9 @@ public class GameplayManager : MonoBehaviour
 			// fade screen
 			StartCoroutine(OnFadeImage(FaderImage, 0.5f, 0.25f));
 
-			GameObject hControlsGroup = TankControlsGroup;
-			Vector3 iNewPosition = GameObject.Find("CloseControlsTarget").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(TankControlsGroup,
 			              iTween.Hash("delay", 0.200f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("CloseControlsTarget").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f,
@@ -1306,56 +1304,44 @@ public class GameplayManager : MonoBehaviour
 			            "oncomplete", "OnMenuSlideFinished",
 			            "oncompletetarget", gameObject));
 
-			hControlsGroup = ChatBar;
-			iNewPosition = GameObject.Find("CloseChatTarget").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(ChatBar,
 			              iTween.Hash("delay", 0.200f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("CloseChatTarget").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f));
 
-			hControlsGroup = RankGroup;
-			iNewPosition = GameObject.Find("OpenMenu1Target").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(RankGroup,
 			              iTween.Hash("delay", 0.200f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("OpenMenu1Target").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f));
 
-			hControlsGroup = AchievementsGroup;
-			iNewPosition = GameObject.Find("OpenMenu2Target").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(AchievementsGroup,
 			              iTween.Hash("delay", 0.250f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("OpenMenu2Target").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f));
 
-			hControlsGroup = StatsGroup;
-			iNewPosition = GameObject.Find("OpenMenu3Target").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(StatsGroup,
 			              iTween.Hash("delay", 0.300f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("OpenMenu3Target").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f));
 
-			hControlsGroup = HelpGroup;
-			iNewPosition = GameObject.Find("OpenMenu4Target").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(HelpGroup,
 			              iTween.Hash("delay", 0.350f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("OpenMenu4Target").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f));
 
-			hControlsGroup = QuitGroup;
-			iNewPosition = GameObject.Find("OpenMenu5Target").transform.localPosition;
-			iTween.MoveTo(hControlsGroup,
+			iTween.MoveTo(QuitGroup,
 			              iTween.Hash("delay", 0.400f,
-			            "position", iNewPosition,
+			            "position", GameObject.Find("OpenMenu5Target").transform.localPosition,
 			            "islocal", true,
 			            "easetype", iTween.EaseType.easeInOutCubic,
 			            "time", 0.25f));
@@ -1546,67 +1532,53 @@ public class GameplayManager : MonoBehaviour
 
 		StartCoroutine("OnClosePanel");
 
-		GameObject hControlsGroup = TankControlsGroup;
-		Vector3 iNewPosition = GameObject.Find("OpenControlsTarget").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(TankControlsGroup,
 		              iTween.Hash("delay", 0.750f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("OpenControlsTarget").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f,
 		            "oncomplete", "OnMenuUnslideFinished",
 		            "oncompletetarget", gameObject));
 
-		hControlsGroup = ChatBar;
-		iNewPosition = GameObject.Find("OpenChatTarget").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(ChatBar,
 		              iTween.Hash("delay", 0.750f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("OpenChatTarget").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = RankGroup;
-		iNewPosition = GameObject.Find("CloseMenu1Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(RankGroup,
 		              iTween.Hash("delay", 0.700f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu1Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = AchievementsGroup;
-		iNewPosition = GameObject.Find("CloseMenu2Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(AchievementsGroup,
 		              iTween.Hash("delay", 0.650f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu2Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = StatsGroup;
-		iNewPosition = GameObject.Find("CloseMenu3Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(StatsGroup,
 		              iTween.Hash("delay", 0.600f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu3Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = HelpGroup;
-		iNewPosition = GameObject.Find("CloseMenu4Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(HelpGroup,
 		              iTween.Hash("delay", 0.550f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu4Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = QuitGroup;
-		iNewPosition = GameObject.Find("CloseMenu5Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(QuitGroup,
 		              iTween.Hash("delay", 0.500f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu5Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f,
@@ -2674,74 +2646,58 @@ print("Runda zakończona!");
 		SetActivePanelGroup(false);
 		SoundManager.instance.PlaySlide1();
 
-		GameObject hControlsGroup	= TankControlsGroup;
-		Vector3 iNewPosition		= GameObject.Find("CloseControlsTarget").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(TankControlsGroup,
 		              iTween.Hash("delay", 0.000f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseControlsTarget").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 		
-		hControlsGroup = ChatBar;
-		iNewPosition = GameObject.Find("CloseChatTarget").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(ChatBar,
 		              iTween.Hash("delay", 0.000f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseChatTarget").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = GameObject.Find("Bar");
-		iNewPosition = GameObject.Find("CloseBarTarget").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(GameObject.Find("Bar"),
 		              iTween.Hash("delay", 0.000f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseBarTarget").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = RankGroup;
-		iNewPosition = GameObject.Find("CloseMenu1Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(RankGroup,
 		              iTween.Hash("delay", 0.200f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu1Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 		
-		hControlsGroup = AchievementsGroup;
-		iNewPosition = GameObject.Find("CloseMenu2Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(AchievementsGroup,
 		              iTween.Hash("delay", 0.150f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu2Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 		
-		hControlsGroup = StatsGroup;
-		iNewPosition = GameObject.Find("CloseMenu3Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(StatsGroup,
 		              iTween.Hash("delay", 0.100f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu3Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 		
-		hControlsGroup = HelpGroup;
-		iNewPosition = GameObject.Find("CloseMenu4Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(HelpGroup,
 		              iTween.Hash("delay", 0.050f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu4Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
 
-		hControlsGroup = QuitGroup;
-		iNewPosition = GameObject.Find("CloseMenu5Target").transform.localPosition;
-		iTween.MoveTo(hControlsGroup,
+		iTween.MoveTo(QuitGroup,
 		              iTween.Hash("delay", 0.000f,
-		            "position", iNewPosition,
+		            "position", GameObject.Find("CloseMenu5Target").transform.localPosition,
 		            "islocal", true,
 		            "easetype", iTween.EaseType.easeInOutCubic,
 		            "time", 0.25f));
