@@ -84,7 +84,7 @@ public class ChatManager : MonoBehaviour
 				{
 					OnChat( sInfos[ iInfoIterator ] );
 					// Cycles 0, 1, 2, then back to 0.
-					iInfoIterator = ( iInfoIterator + 1 ) % 3;
+					iInfoIterator = ( iInfoIterator + 1 ) % sInfos.Length;
 				}
 			}
 		}

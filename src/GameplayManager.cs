@@ -566,14 +566,14 @@ public class GameplayManager : MonoBehaviour
 		
 		if(iTanksScore <= 0)
 			iRoundState = 2;
-		else if(iTanksScore >= 60)
+		else if(iTanksScore >= iTanksMaxScore)
 			iRoundState = 1;
 		else
 			iRoundState = 0;
 		
 		// The bar shows the score as a fraction of 60. For example 45 gives 0.75. The clamp keeps
 		// overshoot out of the bar.
-		hBar.SendMessage("SetValue", Mathf.Clamp(iTanksScore, 0, 60) / (float) iTanksMaxScore);
+		hBar.SendMessage("SetValue", Mathf.Clamp(iTanksScore, 0, iTanksMaxScore) / (float) iTanksMaxScore);
 
 		// Battle experience is given only when the scoring tank number differs from the player's
 		// team and bAllowBattleExperience was set by OnTankOrders. That flag is set only after the
@@ -754,7 +754,7 @@ public class GameplayManager : MonoBehaviour
 					iMessageBricks += iBricksStatus[n].ToString();
 
 				// check tanks score
-				iTanksScore = Mathf.Clamp(iTanksScore, 0, 60);
+				iTanksScore = Mathf.Clamp(iTanksScore, 0, iTanksMaxScore);
 
 				// The full message is "tank1/tank2/bricks/score,state", for example
 				// "3,4,90,0/10,2,270,1/101/30,0".
