@@ -345,7 +345,7 @@ public class MenuInterface : MonoBehaviour
 
 		Vector3 target_pos = RankGroup.transform.Find("SelectorTarget").localPosition;
 		
-		iTween.MoveTo(MenuSelectorGroup.gameObject, iTween.Hash(
+		iTween.MoveTo(MenuSelectorGroup, iTween.Hash(
 			"position", target_pos, 
 			"islocal", true, 
 			"easetype", iTween.EaseType.easeOutQuart, 
@@ -393,7 +393,7 @@ public class MenuInterface : MonoBehaviour
 			new_position = AboutGroup.transform.position;
 		}
 
-		iTween.MoveTo(MenuSelectorGroup.gameObject, iTween.Hash(
+		iTween.MoveTo(MenuSelectorGroup, iTween.Hash(
 			"position", new_position, 
 			"easetype", iTween.EaseType.easeOutQuart, 
 			"time", 0.15f

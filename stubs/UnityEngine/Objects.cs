@@ -59,7 +59,6 @@ namespace UnityEngine
 		public string tag = "Untagged";
 
 		public Transform transform { get { return (Transform) hComponents[0]; } }
-		public GameObject gameObject { get { return this; } }
 
 		public GameObject(string name) : this(name, true) { }
 
