@@ -9,7 +9,7 @@ public class MenuTests : GameTest
 	static Vector3 Local(string name) { return GameObject.Find(name).transform.localPosition; }
 
 	[Fact]
-	public void Job14_TheMenuInterfaceOpensItsPagesAndCloses()
+	public void TheMenuInterfaceOpensItsPagesAndCloses()
 	{
 		StartGame(false);
 		Engine.Tap("Menu", "OpenMenuButtonPressed", null);
@@ -58,7 +58,7 @@ public class MenuTests : GameTest
 	}
 
 	[Fact]
-	public void Job15_EachMenuLoadShowsANewHintAndTheGameShowsTheStoredOne()
+	public void EachMenuLoadShowsANewHintAndTheGameShowsTheStoredOne()
 	{
 		StartGame(false);
 		int first = PlayerPrefs.GetInt("HintIndex");
@@ -77,7 +77,7 @@ public class MenuTests : GameTest
 	}
 
 	[Fact]
-	public void Job16_TheCameraFramesTheScreenFlickersItsBloomAndShakes()
+	public void TheCameraFramesTheScreenFlickersItsBloomAndShakes()
 	{
 		Engine.SetScreen(1024, 768, 0);
 		OpenGameplay();
@@ -118,7 +118,7 @@ public class MenuTests : GameTest
 public class GameMenuTests : GameTest
 {
 	[Fact]
-	public void Job7_TheRankButtonOpensTheMenuWithItsPagesHelpAndQuit()
+	public void TheRankButtonOpensTheMenuWithItsPagesHelpAndQuit()
 	{
 		StartGame();
 		Play(1);

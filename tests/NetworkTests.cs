@@ -8,7 +8,7 @@ using Xunit;
 public class NetworkTests : GameTest
 {
 	[Fact]
-	public void Job2_PlayJoinsTheLevelAndTheFirstTurnSpawnsBothTanks()
+	public void PlayJoinsTheLevelAndTheFirstTurnSpawnsBothTanks()
 	{
 		StartGame();
 		Play(2);
@@ -26,7 +26,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void Job3_AVoteCountsOnceAndComesBackAsTheTeamsTally()
+	public void AVoteCountsOnceAndComesBackAsTheTeamsTally()
 	{
 		StartGame();
 		Play(1);
@@ -51,7 +51,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void Job4_TheServersOrdersPlayTheTurnAndASilentClientReports7()
+	public void TheServersOrdersPlayTheTurnAndASilentClientReports7()
 	{
 		List<string> log = new List<string>();
 		StartGame();
@@ -81,7 +81,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void Job6_TheModeratorsEnvironmentReachesEveryClientAndIsApplied()
+	public void TheModeratorsEnvironmentReachesEveryClientAndIsApplied()
 	{
 		StartGame();
 		Play(1);
@@ -103,7 +103,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void Job8_ChatReachesTheTeamOnlyAndShowsWithTheRankBadge()
+	public void ChatReachesTheTeamOnlyAndShowsWithTheRankBadge()
 	{
 		StartGame();
 		Play(1);
@@ -132,7 +132,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void Job9_ANameTypedInGameIsSentLiveAndStored()
+	public void ANameTypedInGameIsSentLiveAndStored()
 	{
 		StartGame();
 		Play(1);
@@ -155,7 +155,7 @@ public class NetworkTests : GameTest
 	}
 
 	[Fact]
-	public void Job12_StatsAndRankingsShowThePlayersOwnRowOutsideTheTop4()
+	public void StatsAndRankingsShowThePlayersOwnRowOutsideTheTop4()
 	{
 		Server = new GameServer(0, 0) { Log = _ => { } };
 		Server.Start();

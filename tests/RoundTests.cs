@@ -7,7 +7,7 @@ using Xunit;
 public class RoundTests : GameTest
 {
 	[Fact]
-	public void Job10_AnUnpaidPackReconnectsAndAPaidOneAddsExpAndRemovesAds()
+	public void AnUnpaidPackReconnectsAndAPaidOneAddsExpAndRemovesAds()
 	{
 		List<string> log = new List<string>();
 		StartGame();
@@ -44,7 +44,7 @@ public class RoundTests : GameTest
 	}
 
 	[Fact]
-	public void Job11_13_AFinishedRoundRewardsTheWinnerRecordsAchievementsAndPlaysAgain()
+	public void AFinishedRoundRewardsTheWinnerRecordsAchievementsAndPlaysAgain()
 	{
 		StartGame();
 		Play(1);

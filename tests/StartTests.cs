@@ -6,7 +6,7 @@ using Xunit;
 public class StartTests : GameTest
 {
 	[Fact]
-	public void Job1_StartStoresGuestAndTheMenuShowsServerStatsAndRankings()
+	public void StartStoresGuestAndTheMenuShowsServerStatsAndRankings()
 	{
 		StartGame();
 		RunUntil(() => Text("StatsInfoLeftContentText").Length > 0);

@@ -14,7 +14,7 @@ public class TankTests : GameTest
 	}
 
 	[Fact]
-	public void Job5_VotedShotsDestroyBricksAndTanksAndMoveTheScore()
+	public void VotedShotsDestroyBricksAndTanksAndMoveTheScore()
 	{
 		StartGame();
 		Play(1);
