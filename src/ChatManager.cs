@@ -37,10 +37,10 @@ public class ChatManager : MonoBehaviour
 		StartCoroutine( "StartChat" );
 	}
 	
-	public void SetStats( int tank_1, int tank_2, int games )
+	public void SetStats( int tank_1_victories, int tank_2_victories, int games )
 	{
-		sInfos[0] = "total democracy victories: " + tank_1;
-		sInfos[1] = "total freedom victories: " + tank_2;
+		sInfos[0] = "total democracy victories: " + tank_1_victories;
+		sInfos[1] = "total freedom victories: " + tank_2_victories;
 		sInfos[2] = "total games played: " + games;
 	}
 	

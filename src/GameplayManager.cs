@@ -741,11 +741,11 @@ public class GameplayManager : MonoBehaviour
 
 					bTank2Spawn = false;
 				}
-				int[] hTank1Transform = hTank1.GetComponent<TankController>().OnGetTransform();
+				int[] hTankTransform = hTank1.GetComponent<TankController>().OnGetTransform();
 				// Each tank part is "x,z,yaw,respawn".
-				string iMessageTank1 = hTank1Transform[0] + "," + hTank1Transform[1] + "," + hTank1Transform[2] + "," + iTank1RespawnInt;
+				string iMessageTank1 = hTankTransform[0] + "," + hTankTransform[1] + "," + hTankTransform[2] + "," + iTank1RespawnInt;
 
-				hTank1Transform = hTank2.GetComponent<TankController>().OnGetTransform();
+				hTankTransform = hTank2.GetComponent<TankController>().OnGetTransform();
 
 				// The brick part is one digit per brick, in iBricksStatus order. For example three
 				// bricks with the middle one destroyed give "101".
@@ -758,7 +758,7 @@ public class GameplayManager : MonoBehaviour
 
 				// The full message is "tank1/tank2/bricks/score,state", for example
 				// "3,4,90,0/10,2,270,1/101/30,0".
-				string iMessage = iMessageTank1 + "/" + hTank1Transform[0] + "," + hTank1Transform[1] + "," + hTank1Transform[2] + "," + iTank2RespawnInt;
+				string iMessage = iMessageTank1 + "/" + hTankTransform[0] + "," + hTankTransform[1] + "," + hTankTransform[2] + "," + iTank2RespawnInt;
 				iMessage = iMessage + "/" + iMessageBricks + "/" + iTanksScore + "," + iRoundState;
 
 				NetworkManager.instance.OnSendEnvironment(iTurn, iMessage);
